@@ -43,3 +43,10 @@ public sealed class XtreamVodInfo
     [JsonPropertyName("movie_data")]
     public XtreamVodMovieData? MovieData { get; set; }
 }
+
+public sealed class XtreamVodMovieData
+{
+    [JsonPropertyName("container_extension")]
+    [JsonConverter(typeof(FlexibleStringJsonConverter))]
+    public string? ContainerExtension { get; set; }
+}

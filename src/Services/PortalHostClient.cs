@@ -147,3 +147,12 @@ public sealed class PortalVodFavoriteItemsResponse
     [JsonPropertyName("items")]
     public List<CustomVodListItem> Items { get; set; } = new();
 }
+
+public sealed class PortalFavoriteList
+{
+    [JsonPropertyName("id")]
+    public int Id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+}

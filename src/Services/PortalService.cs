@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using IptvWpf.Helpers;
 using IptvWpf.Models;
 
 namespace IptvWpf.Services;

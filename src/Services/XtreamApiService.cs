@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using IptvWpf.Helpers;
 using IptvWpf.Models;
 
 namespace IptvWpf.Services;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using IptvWpf.Models;
 using IptvWpf.Services;
-using ValidationResult = IptvWpf.Services.ValidationResult;
 
 namespace IptvWpf.ViewModels;
 

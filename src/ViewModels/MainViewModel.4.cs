@@ -1,5 +1,4 @@
 using System.Windows.Threading;
-using IptvWpf.Commands;
 using IptvWpf.Helpers;
 using IptvWpf.Models;
 using IptvWpf.Services;

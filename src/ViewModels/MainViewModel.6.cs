@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using IptvWpf.Models;
-using IptvWpf.Update;
 using IptvWpf.Services;
 using IptvWpf.Player;
 

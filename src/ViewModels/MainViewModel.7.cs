@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using IptvWpf.Models;
 using IptvWpf.Services;
-using IptvWpf.Services.Epg;
 
 namespace IptvWpf.ViewModels;
 

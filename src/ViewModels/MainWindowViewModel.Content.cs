@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
-using IptvWpf.Infrastructure;
 using IptvWpf.Models;
 using IptvWpf.Models.Converters;
 using IptvWpf.Player;

@@ -1,0 +1,48 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace IptvWpf.Models.Converters;
+
+/// <summary>
+/// Xtream servers send the same field as a string, a number or a bool; each is read as text, a
+/// number as its raw text and JSON null as null. Values are written as strings.
+/// </summary>
+public sealed class FlexibleStringJsonConverter : JsonConverter<string?>
+{
+    public override bool HandleNull => true;
+
+    public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        switch (reader.TokenType)
+        {
+            case JsonTokenType.Null:
+                return null;
+            case JsonTokenType.String:
+                return reader.GetString();
+            case JsonTokenType.Number:
+                using (var number = JsonDocument.ParseValue(ref reader))
+                {
+                    return number.RootElement.GetRawText();
+                }
+            case JsonTokenType.True:
+                return "true";
+            case JsonTokenType.False:
+                return "false";
+            default:
+                // Objects and arrays carry no text for a string field; they are skipped.
+                reader.Skip();
+                return null;
+        }
+    }
+
+    public override void Write(Utf8JsonWriter writer, string? value, JsonSerializerOptions options)
+    {
+        if (value is null)
+        {
+            writer.WriteNullValue();
+            return;
+        }
+
+        writer.WriteStringValue(value);
+    }
+}

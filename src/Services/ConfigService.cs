@@ -1,0 +1,2 @@
+namespace IptvWpf.Services;
+public sealed class ConfigService { public ConfigService(IAppLogger l){} }
