@@ -175,6 +175,7 @@ public sealed class MpvPlayerController : IMpvPlayer, IAsyncDisposable
             }
             catch (Win32Exception ex)
             {
+                _process = null;
                 _logger.LogError("Cannot start mpv. Check mpvPath or PATH environment variable.", ex);
                 throw new InvalidOperationException(
                     "Nie można uruchomić mpv. Sprawdź ścieżkę w ustawieniach zaawansowanych.", ex);

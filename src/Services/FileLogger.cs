@@ -10,12 +10,16 @@ public sealed class FileLogger : IAppLogger
     private readonly string _logFilePath;
     private readonly object _sync = new();
 
+    /// <summary>
+    /// The app's data folder under LocalApplicationData; the logs and the saved settings live in it.
+    /// </summary>
+    public static string AppDataDirectory => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "CRAZY IPTV");
+
     public FileLogger()
     {
-        var directory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "CRAZY IPTV",
-            "logs");
+        var directory = Path.Combine(AppDataDirectory, "logs");
 
         // CreateDirectory does nothing if the folder already exists, so the constructor is
         // repeatable.

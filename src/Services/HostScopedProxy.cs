@@ -7,17 +7,26 @@ namespace IptvWpf.Services;
 /// <summary>
 /// Kieruje przez proxy tylko ruch do serwera IPTV z konfiguracji — reszta (np. check IP) idzie bezpośrednio.
 /// </summary>
-public sealed class HostScopedProxy : IWebProxy
+public sealed class HostScopedProxy : IWebProxy, ICredentials
 {
     private readonly object _sync = new();
     private Uri? _proxyUri;
     private ICredentials? _credentials;
     private string? _iptvHost;
 
+    /// <summary>
+    /// The handler reads this once, at its first request, so it gets the proxy itself, which hands
+    /// out the login of the latest Update.
+    /// </summary>
     public ICredentials? Credentials
     {
-        get { lock (_sync) return _credentials; }
+        get => this;
         set { lock (_sync) _credentials = value; }
+    }
+
+    public NetworkCredential? GetCredential(Uri uri, string authType)
+    {
+        lock (_sync) return _credentials?.GetCredential(uri, authType);
     }
 
     /// <summary>

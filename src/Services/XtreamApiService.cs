@@ -131,7 +131,7 @@ public sealed class XtreamApiService
         builder.Path = $"live/{encodedUser}/{encodedPass}/{streamId}.{containerExtension}";
         // Clears any query, so the URL carries only the path.
         builder.Query = string.Empty;
-        return builder.Uri.ToString();
+        return builder.Uri.AbsoluteUri;
     }
 
     public string BuildMovieUrl(AppConfig config, int vodId, string? containerExtension = null)
@@ -142,7 +142,7 @@ public sealed class XtreamApiService
         var encodedPass = Uri.EscapeDataString(config.Password);
         builder.Path = $"movie/{encodedUser}/{encodedPass}/{vodId}.{extension}";
         builder.Query = string.Empty;
-        return builder.Uri.ToString();
+        return builder.Uri.AbsoluteUri;
     }
 
     public string BuildSeriesEpisodeUrl(AppConfig config, int episodeId, string? containerExtension = null)
@@ -153,7 +153,7 @@ public sealed class XtreamApiService
         var encodedPass = Uri.EscapeDataString(config.Password);
         builder.Path = $"series/{encodedUser}/{encodedPass}/{episodeId}.{extension}";
         builder.Query = string.Empty;
-        return builder.Uri.ToString();
+        return builder.Uri.AbsoluteUri;
     }
 
     public Uri BuildEpgUri(AppConfig config)

@@ -44,6 +44,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     public RelayCommand ToggleMuteCommand { get; }
 
+    public RelayCommand ToggleAudioTrackPopupCommand { get; }
+
+    public RelayCommand ToggleSubtitleTrackPopupCommand { get; }
+
+    public AsyncRelayCommand SeekMediaRelativeCommand { get; }
+
     public AsyncRelayCommand ToggleFavoriteCommand { get; }
 
     public RelayCommand ToggleSettingsCommand { get; }

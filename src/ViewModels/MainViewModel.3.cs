@@ -208,7 +208,7 @@ public sealed partial class MainViewModel : ObservableObject
             try
             {
                 await SyncPortalListsCoreAsync(_currentConfig);
-                await LoadChannelsCoreAsync(forceDownload: true);
+                await LoadChannelsCoreAsync(retryOnForbidden: true);
                 PortalStatus = "Sparowano z portalem, pobrano listy i kanaly.";
             }
             catch (Exception syncEx)
@@ -519,7 +519,7 @@ public sealed partial class MainViewModel : ObservableObject
             CurrentProgramTitle = "Brak aktualnego programu";
             try
             {
-                await LoadChannelsCoreAsync(forceDownload: true);
+                await LoadChannelsCoreAsync(retryOnForbidden: true);
                 PortalStatus = $"Aktywny profil portalu: {profile.Name}.";
             }
             catch (Exception channelEx)

@@ -716,6 +716,19 @@ public sealed partial class MainViewModel : ObservableObject
             groups = new Dictionary<int, M3uChannel>();
         }
 
+        await ApplyLoadedChannelsAsync(accountInfo, categories, streams, groups);
+    }
+
+    /// <summary>
+    /// Shows a fetched channel list and writes it to the caches; shared by the manual load and the
+    /// background refresh at start-up.
+    /// </summary>
+    private async Task ApplyLoadedChannelsAsync(
+        XtreamAccountInfo accountInfo,
+        IReadOnlyList<XtreamCategory> categories,
+        IReadOnlyList<XtreamLiveStream> streams,
+        IReadOnlyDictionary<int, M3uChannel> groups)
+    {
         ReplaceChannels(streams, groups);
         RefreshFilteredCategories();
         RestoreSelectedCategory();
@@ -794,6 +807,121 @@ public sealed partial class MainViewModel : ObservableObject
         catch (Exception ex)
         {
             _logger.LogError("Cannot hydrate channel list from disk cache.", ex);
+        }
+    }
+
+
+    /// <summary>
+    /// The message names only the IPTV account, so IsPortalLicenseRelatedException never takes it
+    /// for a portal failure.
+    /// </summary>
+    private static void ValidateConfig(AppConfig config)
+    {
+        if (string.IsNullOrWhiteSpace(config.ServerUrl) && string.IsNullOrWhiteSpace(config.Host))
+        {
+            throw new InvalidOperationException("Uzupełnij adres serwera IPTV.");
+        }
+
+        if (string.IsNullOrWhiteSpace(config.Username) || string.IsNullOrWhiteSpace(config.Password))
+        {
+            throw new InvalidOperationException("Uzupełnij login i hasło konta IPTV.");
+        }
+    }
+
+    private static bool HasCompleteAccount(AppConfig config)
+    {
+        return (!string.IsNullOrWhiteSpace(config.ServerUrl) || !string.IsNullOrWhiteSpace(config.Host)) &&
+               !string.IsNullOrWhiteSpace(config.Username) &&
+               !string.IsNullOrWhiteSpace(config.Password);
+    }
+
+    /// <summary>
+    /// Blank or unusable text gives empty strings and the default port 80.
+    /// </summary>
+    private static (string ServerUrl, string Host, int Port) ParseServerUrl(string? text)
+    {
+        var serverUrl = UrlHelper.NormalizeAbsoluteUrl(text);
+        if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out var uri))
+        {
+            return (string.Empty, string.Empty, 80);
+        }
+
+        return (serverUrl, uri.Host, uri.Port);
+    }
+
+    /// <summary>
+    /// Older configs hold only Host and Port; the address is built from them.
+    /// </summary>
+    private static string BuildDisplayServerUrl(AppConfig config)
+    {
+        if (!string.IsNullOrWhiteSpace(config.ServerUrl))
+        {
+            return config.ServerUrl.Trim();
+        }
+
+        var (_, host, _) = ParseServerUrl(config.Host);
+        if (string.IsNullOrWhiteSpace(host))
+        {
+            return string.Empty;
+        }
+
+        return new UriBuilder(Uri.UriSchemeHttp, host, config.Port > 0 ? config.Port : 80).Uri.ToString().TrimEnd('/');
+    }
+
+    private static void EnsureServerEndpoint(AppConfig config)
+    {
+        if (string.IsNullOrWhiteSpace(config.ServerUrl))
+        {
+            config.ServerUrl = BuildDisplayServerUrl(config);
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(config.Host))
+        {
+            var (_, host, port) = ParseServerUrl(config.ServerUrl);
+            config.Host = host;
+            config.Port = port;
+        }
+    }
+
+    /// <summary>
+    /// A preset is taken only while its address agrees with the saved one, because the
+    /// SelectedEpgPreset setter overwrites EpgUrl; anything else is the custom source.
+    /// </summary>
+    private EpgSourcePreset ResolveEpgPreset(AppConfig config)
+    {
+        var epgUrl = config.EpgUrl?.Trim() ?? string.Empty;
+        var preset = EpgPresets.FirstOrDefault(item =>
+            string.Equals(item.Key, config.EpgPresetKey, StringComparison.OrdinalIgnoreCase));
+        if (preset is not null && !preset.IsCustom && string.Equals(preset.Url, epgUrl, StringComparison.OrdinalIgnoreCase))
+        {
+            return preset;
+        }
+
+        return EpgPresets.First(item => item.IsCustom);
+    }
+
+    /// <summary>
+    /// "Auto" clears the scale; the others set the matching 16:9 size.
+    /// </summary>
+    private async Task ApplyResolutionAsync(string? resolution)
+    {
+        (int? Width, int? Height) size = resolution switch
+        {
+            "360p" => (640, 360),
+            "480p" => (854, 480),
+            "720p" => (1280, 720),
+            "1080p" => (1920, 1080),
+            _ => (null, null)
+        };
+
+        try
+        {
+            await _player.SetVideoScaleAsync(size.Width, size.Height, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError($"Cannot apply resolution {resolution}.", ex);
         }
     }
 }

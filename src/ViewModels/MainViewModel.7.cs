@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ObservableObject
                 SelectedChannel = null;
             }
 
-            SelectChannelAndStartEpgLoad(channel, play: false);
+            SelectChannelAndStartEpgLoad(channel);
         }
     }
 

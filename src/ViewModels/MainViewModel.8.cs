@@ -312,7 +312,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // The player's reported position and duration take precedence. The requested target
             // and the old duration are used when the player returns null.
-            ApplyVodOverlayValues(position ?? targetSeconds, refreshedDuration ?? duration, force: true);
+            ApplyVodOverlayValues(position ?? targetSeconds, refreshedDuration ?? duration, saveProgress: true);
         }
         catch (Exception ex)
         {
@@ -443,7 +443,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Progress is saved first, while the playing item is still known. The finally block
             // resets VOD state even if saving fails.
-            await SaveCurrentVodProgressAsync(force: true);
+            await SaveCurrentVodProgressAsync(forcePortalSync: true);
         }
         catch (Exception ex)
         {

@@ -451,7 +451,7 @@ public sealed partial class MainViewModel : ObservableObject
         RefreshCommand = new AsyncRelayCommand(_ => RefreshAsync(), _ => !IsBusy);
         // A forced guide refresh is allowed only when a channel is selected and no guide load is
         // already running.
-        RefreshEpgCommand = new AsyncRelayCommand(_ => LoadEpgForSelectedChannelAsync(force: true), _ => SelectedChannel is not null && !IsEpgBusy);
+        RefreshEpgCommand = new AsyncRelayCommand(_ => LoadEpgForSelectedChannelAsync(forceRefresh: true), _ => SelectedChannel is not null && !IsEpgBusy);
         // Playback can start from the selected channel, from the channel already playing, or from
         // a channel passed in as the command parameter.
         PlaySelectedChannelCommand = new AsyncRelayCommand(PlayChannelAsync, item => SelectedChannel is not null || _nowPlayingChannel is not null || item is ChannelItemViewModel);
@@ -469,6 +469,10 @@ public sealed partial class MainViewModel : ObservableObject
         TogglePlayerSettingsCommand = new RelayCommand(_ => IsPlayerSettingsOpen = !IsPlayerSettingsOpen);
         ToggleVolumePopupCommand = new RelayCommand(_ => ToggleVolumePopup());
         ToggleMuteCommand = new RelayCommand(_ => ToggleMute());
+        ToggleAudioTrackPopupCommand = new RelayCommand(_ => ToggleAudioTrackPopup());
+        ToggleSubtitleTrackPopupCommand = new RelayCommand(_ => ToggleSubtitleTrackPopup());
+        // The view passes the offset in seconds as text, e.g. "-10" or "30".
+        SeekMediaRelativeCommand = new AsyncRelayCommand(parameter => SeekMediaRelativeAsync(Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture)));
         ToggleFavoriteCommand = new AsyncRelayCommand(ToggleFavoriteAsync);
         ToggleSettingsCommand = new RelayCommand(_ => IsSettingsOpen = !IsSettingsOpen);
         ToggleAccountInfoCommand = new RelayCommand(_ => IsAccountInfoOpen = !IsAccountInfoOpen);

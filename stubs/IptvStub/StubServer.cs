@@ -50,6 +50,9 @@ public sealed partial class StubServer : IAsyncDisposable
         MapStreams(_app);
     }
 
+    /// <summary>Waits until the host is told to stop (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
