@@ -874,6 +874,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (SetProperty(ref _selectedChannel, value))
             {
                 PlaySelectedChannelCommand.RaiseCanExecuteChanged();
+                PlaySelectedMediaCommand.RaiseCanExecuteChanged();
                 RefreshEpgCommand.RaiseCanExecuteChanged();
                 AddSelectedToCustomGroupCommand.RaiseCanExecuteChanged();
                 CurrentChannelName = value is null ? string.Empty : CleanChannelName(value.Name);

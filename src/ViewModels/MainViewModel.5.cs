@@ -625,6 +625,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Within one second of the live edge still counts as live.
             IsLive = TimeshiftOffsetSeconds >= -1;
             OnPropertyChanged(nameof(TimeshiftPositionText));
+            OnPropertyChanged(nameof(MediaTimelineText));
             UpdateProgramSeekProgress();
         }
         finally

@@ -838,6 +838,7 @@ public sealed partial class MainViewModel : ObservableObject
                 OnPropertyChanged(nameof(IsTvMode));
                 OnPropertyChanged(nameof(ModeToggleLabel));
                 OnPropertyChanged(nameof(TimeshiftPositionText));
+                OnPropertyChanged(nameof(MediaTimelineText));
                 ToggleRecordingCommand.RaiseCanExecuteChanged();
             }
         }
