@@ -15,8 +15,6 @@ public sealed class CustomChannelGroup
 
     [JsonPropertyName("streamIds")]
     public List<string> StreamIds { get; set; } = new();
-
-    public override string ToString() => Name;
 }
 
 /// <summary>
@@ -32,8 +30,6 @@ public sealed class CustomVodGroup
 
     [JsonPropertyName("items")]
     public List<CustomVodListItem> Items { get; set; } = new();
-
-    public override string ToString() => Name;
 }
 
 /// <summary>

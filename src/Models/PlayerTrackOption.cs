@@ -8,6 +8,4 @@ public sealed class PlayerTrackOption
     public int Id { get; set; }
     public string Label { get; set; } = string.Empty;
     public string Type { get; set; } = string.Empty;
-
-    public override string ToString() => Label;
 }

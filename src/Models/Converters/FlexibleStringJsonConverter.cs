@@ -5,18 +5,15 @@ namespace IptvWpf.Models.Converters;
 
 /// <summary>
 /// Xtream servers send the same field as a string, a number or a bool; each is read as text, a
-/// number as its raw text and JSON null as null. Values are written as strings.
+/// number as its raw text. JSON null stays null without reaching the converter. Values are
+/// written as strings.
 /// </summary>
 public sealed class FlexibleStringJsonConverter : JsonConverter<string?>
 {
-    public override bool HandleNull => true;
-
     public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         switch (reader.TokenType)
         {
-            case JsonTokenType.Null:
-                return null;
             case JsonTokenType.String:
                 return reader.GetString();
             case JsonTokenType.Number:
@@ -29,20 +26,12 @@ public sealed class FlexibleStringJsonConverter : JsonConverter<string?>
             case JsonTokenType.False:
                 return "false";
             default:
-                // Objects and arrays carry no text for a string field; they are skipped.
-                reader.Skip();
-                return null;
+                throw new JsonException($"Expected a string, number or bool, got {reader.TokenType}.");
         }
     }
 
     public override void Write(Utf8JsonWriter writer, string? value, JsonSerializerOptions options)
     {
-        if (value is null)
-        {
-            writer.WriteNullValue();
-            return;
-        }
-
         writer.WriteStringValue(value);
     }
 }
