@@ -91,6 +91,17 @@ public class PlayerTests
         await player.SeekRelativeAsync(2);
         await Until(() => player.GetTimePositionAsync(), position => position is { } at && Math.Abs(at - 3) < 0.3);
 
+        await player.SetPausedAsync(false);
+        Assert.False(player.IsPaused);
+        await Until(() => player.GetTimePositionAsync(), position => position > 3.4);
+
+        // A VOD seek from a pause plays on.
+        await player.SetPausedAsync(true);
+        await player.SeekVodAsync(6);
+        await Until(() => player.GetTimePositionAsync(), position => position > 6.3);
+
+        // Tracks are switched while paused, before the clip ends.
+        await player.SetPausedAsync(true);
         var audio = await player.GetAudioTracksAsync();
         Assert.Equal(["* pol", "eng"], audio.Select(track => track.Label));
         await player.SetAudioTrackAsync(audio[1].Id);
@@ -108,15 +119,6 @@ public class PlayerTests
         await player.SetSubtitleTrackAsync(subtitle.Id);
         await Until(() => player.GetSubtitleTracksAsync(), list => list.Single().Label.StartsWith("* "));
         File.Delete(subtitles);
-
-        await player.SetPausedAsync(false);
-        Assert.False(player.IsPaused);
-        await Until(() => player.GetTimePositionAsync(), position => position > 3.4);
-
-        // A VOD seek from a pause plays on.
-        await player.SetPausedAsync(true);
-        await player.SeekVodAsync(6);
-        await Until(() => player.GetTimePositionAsync(), position => position > 6.3);
     }
 
     [Theory]
