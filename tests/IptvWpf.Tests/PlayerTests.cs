@@ -48,7 +48,8 @@ public class PlayerTests
 
         var recording = Path.Combine(folder, "recordings", "live.ts");
         await player.StartRecordingAsync(recording);
-        await Task.Delay(3000);
+        // mpv's recorder writes nothing before it holds 16 video frames, over 3 s of this 5 fps clip.
+        await Task.Delay(6000);
         await player.StopRecordingAsync();
         var recorded = await Until(async () => File.Exists(recording) ? await File.ReadAllBytesAsync(recording) : [], bytes => bytes.Length > 188 * 20);
         Assert.All(new[] { 0, 188, 188 * 20 }, offset => Assert.Equal(0x47, recorded[offset]));
