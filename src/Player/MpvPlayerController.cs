@@ -351,10 +351,11 @@ public sealed class MpvPlayerController : IMpvPlayer, IAsyncDisposable
         var targetSeconds = Math.Max(0, seconds);
         await SendCommandAsync(["seek", targetSeconds, "absolute"], cancellationToken);
         // A seek here should also resume playback if the player was paused. IsPaused tracks only
-        // pauses set through this class.
+        // pauses set through this class, so it is cleared with the resume.
         if (IsPaused)
         {
             await SendCommandAsync(["set_property", "pause", false], cancellationToken);
+            IsPaused = false;
         }
     }
 

@@ -36,9 +36,15 @@ public sealed class ConfigService
         return await ReadAsync<AppConfig>(_configPath) ?? new AppConfig();
     }
 
+    /// <summary>
+    /// The streams are left out: they have their own file (SaveChannelCacheAsync). A config.json
+    /// of the older layout that still holds them loads as before.
+    /// </summary>
     public Task SaveAsync(AppConfig config, CancellationToken cancellationToken = default)
     {
-        return WriteAsync(_configPath, config, cancellationToken);
+        var json = JsonSerializer.SerializeToNode(config)!.AsObject();
+        json.Remove("cachedLiveStreams");
+        return WriteAsync(_configPath, json, cancellationToken);
     }
 
     /// <summary>

@@ -16,24 +16,41 @@ public class ConfigTests
 {
     private static string ConfigFile => Path.Combine(FileLogger.AppDataDirectory, "config.json");
 
+    /// <summary>
+    /// Saved as after a channel load: the streams go to the channel cache and are left out of
+    /// config.json, which keeps everything else, the categories included.
+    /// </summary>
     [Fact]
-    public async Task SettingsComeBackOnTheNextStart()
+    public async Task SettingsComeBackOnTheNextStart_StreamsOnlyInTheChannelCache()
     {
         var config = Filled();
         config.PortalProfileSnapshots["7"] = Filled();
-        await new ConfigService(new FileLogger()).SaveAsync(config);
+        var service = new ConfigService(new FileLogger());
+        Assert.Null(await service.LoadChannelCacheAsync());
+        var cache = new LiveChannelCache { Categories = config.CachedLiveCategories, Streams = config.CachedLiveStreams };
+        await service.SaveChannelCacheAsync(cache);
+        await service.SaveAsync(config);
 
         var saved = JsonNode.Parse(File.ReadAllText(ConfigFile))!.AsObject();
+        Assert.False(saved.ContainsKey("cachedLiveStreams"));
         var defaults = JsonSerializer.SerializeToNode(new AppConfig())!.AsObject();
-        foreach (var property in typeof(AppConfig).GetProperties())
+        foreach (var property in typeof(AppConfig).GetProperties().Where(property => property.Name != nameof(AppConfig.CachedLiveStreams)))
         {
             var name = property.GetCustomAttribute<JsonPropertyNameAttribute>()!.Name;
             Assert.True(JsonNode.DeepEquals(JsonSerializer.SerializeToNode(property.GetValue(config)), saved[name]), name);
             Assert.False(JsonNode.DeepEquals(defaults[name], saved[name]), "test value is the default: " + name);
         }
 
-        var loaded = await new ConfigService(new FileLogger()).LoadAsync();
+        var restarted = new ConfigService(new FileLogger());
+        var loaded = await restarted.LoadAsync();
+        Assert.Empty(loaded.CachedLiveStreams);
+        AssertSameJson(cache, await restarted.LoadChannelCacheAsync());
+        loaded.CachedLiveStreams = config.CachedLiveStreams;
         AssertSameJson(config, loaded);
+
+        // A config.json of the older layout, with the streams in it, still gives them.
+        File.WriteAllText(ConfigFile, JsonSerializer.Serialize(config));
+        AssertSameJson(config, await restarted.LoadAsync());
     }
 
     [Theory]
@@ -73,21 +90,6 @@ public class ConfigTests
         Assert.DoesNotContain(oddName, names);
         Assert.Contains("Praca", names);
         Assert.Null(await service.LoadProfileAsync(oddName));
-    }
-
-    [Fact]
-    public async Task ChannelCacheIsSavedAndLoaded()
-    {
-        var service = new ConfigService(new FileLogger());
-        Assert.Null(await service.LoadChannelCacheAsync());
-
-        var cache = new LiveChannelCache
-        {
-            Categories = [new XtreamCategory { CategoryId = "10", CategoryName = "Wiadomości" }],
-            Streams = [new XtreamLiveStream { Num = 1, Name = "Kanał 1", StreamId = 3, CategoryId = "10", TvArchive = 1 }]
-        };
-        await service.SaveChannelCacheAsync(cache);
-        AssertSameJson(cache, await new ConfigService(new FileLogger()).LoadChannelCacheAsync());
     }
 
     [Fact]

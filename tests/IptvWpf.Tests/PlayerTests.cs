@@ -101,8 +101,13 @@ public class PlayerTests
         await player.SeekVodAsync(6);
         await Until(() => player.GetTimePositionAsync(), position => position > 6.3);
 
-        // Tracks are switched while paused, before the clip ends.
-        await player.SetPausedAsync(true);
+        // The pause button toggles as the view model sends it, from IsPaused; tracks are then
+        // switched while paused, before the clip ends.
+        await player.SetPausedAsync(!player.IsPaused);
+        await Until(() => ReadMpvAsync("pause"), paused => paused.ValueKind == JsonValueKind.True);
+        var pausedAt = (await player.GetTimePositionAsync())!.Value;
+        await Task.Delay(500);
+        Assert.InRange((await player.GetTimePositionAsync())!.Value, pausedAt - 0.1, pausedAt + 0.1);
         var audio = await player.GetAudioTracksAsync();
         Assert.Equal(["* pol", "eng"], audio.Select(track => track.Label));
         await player.SetAudioTrackAsync(audio[1].Id);
@@ -120,6 +125,31 @@ public class PlayerTests
         await player.SetSubtitleTrackAsync(subtitle.Id);
         await Until(() => player.GetSubtitleTracksAsync(), list => list.Single().Label.StartsWith("* "));
         File.Delete(subtitles);
+    }
+
+    [Fact]
+    public async Task LiveChannel_TimeshiftOnDiskSeeksBackAndReturnsToLive()
+    {
+        using var app = await StartAppAsync();
+        var cache = Directory.CreateTempSubdirectory("timeshift-").FullName;
+        app.Config.TimeshiftEnabled = true;
+        app.Config.TimeshiftDirectory = cache;
+        await using var player = new MpvPlayerController(app.Logger);
+
+        await player.PlayAsync(app.Api.BuildStreamUrl(app.Config, (int)app.Items("live_streams").First()["stream_id"]!), nint.Zero, app.Config);
+        await Until(() => Task.FromResult(Directory.GetFiles(cache).Length), count => count == 1);
+        var live = (await Until(() => player.GetTimePositionAsync(), position => position > 8))!.Value;
+
+        // Paused, the position moves only by the seeks.
+        await player.SetPausedAsync(true);
+        await player.SeekRelativeAsync(-5);
+        await Until(() => player.GetTimePositionAsync(), position => position < live - 3);
+        await player.SeekToLiveEdgeAsync();
+        await Until(() => player.GetTimePositionAsync(), position => position >= live);
+
+        await player.StopAsync();
+        Assert.Empty(Directory.GetFiles(cache));
+        Directory.Delete(cache);
     }
 
     [Theory]
