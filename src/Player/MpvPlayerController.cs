@@ -689,7 +689,7 @@ public sealed class MpvPlayerController : IMpvPlayer, IAsyncDisposable
     {
         try
         {
-            var response = await SendCommandWithResponseAsync(["get_property", propertyName], cancellationToken);
+            using var response = await SendCommandWithResponseAsync(["get_property", propertyName], cancellationToken);
             if (response is null ||
                 !response.RootElement.TryGetProperty("data", out var data) ||
                 data.ValueKind == JsonValueKind.Null)

@@ -170,14 +170,14 @@ public sealed class EpgService
     }
 
     /// <summary>
-    /// Must run under the lock. It replaces the lookup dictionaries before parsing, so a parse
-    /// error leaves them partly filled while the indexed URI stays unset, which forces another
-    /// build on the next call.
+    /// Must run under the lock. It fills new lookups and swaps them in only after parsing, so
+    /// readers never see them half-built, and a parse error keeps the old ones while the indexed
+    /// URI stays unset, which forces another build on the next call.
     /// </summary>
     private void BuildEpgIndex(byte[] bytes)
     {
-        _programsByChannelId = new Dictionary<string, List<EpgProgram>>(StringComparer.OrdinalIgnoreCase);
-        _channelIdByNormalizedName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var programsByChannelId = new Dictionary<string, List<EpgProgram>>(StringComparer.OrdinalIgnoreCase);
+        var channelIdByNormalizedName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var fuzzyChannelCandidates = new List<(string ChannelId, int Score, int Length, string Normalized)>();
 
         using var stream = new MemoryStream(bytes, writable: false);
@@ -216,9 +216,9 @@ public sealed class EpgService
                             {
                                 // When two channels share a display name, the first one in the
                                 // file keeps it.
-                                if (!_channelIdByNormalizedName.ContainsKey(normalized))
+                                if (!channelIdByNormalizedName.ContainsKey(normalized))
                                 {
-                                    _channelIdByNormalizedName[normalized] = channelId;
+                                    channelIdByNormalizedName[normalized] = channelId;
                                 }
                                 fuzzyChannelCandidates.Add((channelId, Score: 100, Length: normalized.Length, Normalized: normalized));
                             }
@@ -271,10 +271,10 @@ public sealed class EpgService
                     }
                 }
 
-                if (!_programsByChannelId.TryGetValue(epgChannelId, out var bucket))
+                if (!programsByChannelId.TryGetValue(epgChannelId, out var bucket))
                 {
                     bucket = [];
-                    _programsByChannelId[epgChannelId] = bucket;
+                    programsByChannelId[epgChannelId] = bucket;
                 }
 
                 bucket.Add(new EpgProgram
@@ -288,6 +288,8 @@ public sealed class EpgService
             }
         }
 
+        _programsByChannelId = programsByChannelId;
+        _channelIdByNormalizedName = channelIdByNormalizedName;
         _fuzzyChannelCandidates = fuzzyChannelCandidates;
     }
 

@@ -151,11 +151,11 @@ public sealed class IptvNetworkService
                 .ConfigureAwait(false);
             return $"{(int)response.StatusCode} {response.StatusCode}";
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return "timeout";
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError($"Proxy probe failed: {uri.Scheme}://{uri.Host}{uri.AbsolutePath}", ex);
             return "błąd połączenia";
@@ -182,7 +182,7 @@ public sealed class IptvNetworkService
             var ip = await client.GetStringAsync("https://ifconfig.me/ip", cancellationToken).ConfigureAwait(false);
             return ip.Trim();
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return "nieznane";
         }

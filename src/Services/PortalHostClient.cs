@@ -48,7 +48,7 @@ public sealed class PortalLicenseStatus
                 return Message.Trim();
             }
 
-            return Error.Trim();
+            return Error?.Trim() ?? string.Empty;
         }
     }
 
@@ -98,7 +98,7 @@ public sealed class PortalConfigResponse
                 return Message.Trim();
             }
 
-            return Error.Trim();
+            return Error?.Trim() ?? string.Empty;
         }
     }
 

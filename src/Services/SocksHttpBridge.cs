@@ -109,7 +109,7 @@ public sealed class SocksHttpBridge
             {
                 client.NoDelay = true;
                 var stream = client.GetStream();
-                var (method, target, headBlock) = await ReadHttpRequestHeadAsync(stream, token);
+                var (method, target, headBlock, bodyStart) = await ReadHttpRequestHeadAsync(stream, token);
                 // A malformed or oversized request head ends the connection without reply.
                 if (method == null || target == null) return;
 
@@ -154,6 +154,7 @@ public sealed class SocksHttpBridge
                 {
                     var rewritten = RebuildOriginRequest(method, target, headBlock);
                     await upStream.WriteAsync(rewritten, token);
+                    await upStream.WriteAsync(bodyStart, token);
                 }
 
                 await PumpAsync(stream, upStream, token);
@@ -166,10 +167,10 @@ public sealed class SocksHttpBridge
 
     /// <summary>
     /// Reads until the blank line ending the header block and returns the start line's method and
-    /// target. Bytes after the header in the same read are dropped. Gives up once more than 64 KiB
-    /// has been buffered without a header end.
+    /// target, with the bytes read past the header (the start of a body). Gives up once more than
+    /// 64 KiB has been buffered without a header end.
     /// </summary>
-    private static async Task<(string? method, string? target, string headBlock)> ReadHttpRequestHeadAsync(
+    private static async Task<(string? method, string? target, string headBlock, byte[] bodyStart)> ReadHttpRequestHeadAsync(
         NetworkStream stream, CancellationToken token)
     {
         var buffer = new byte[8192];
@@ -188,12 +189,13 @@ public sealed class SocksHttpBridge
                 int firstNewline = head.IndexOf("\r\n", StringComparison.Ordinal);
                 var startLine = firstNewline >= 0 ? head.Substring(0, firstNewline) : head;
                 var parts = startLine.Split(' ');
+                var bodyStart = ms.GetBuffer()[(headerEnd + 4)..(int)ms.Length];
                 if (parts.Length < 2)
-                    return (null, null, head);
-                return (parts[0], parts[1], head);
+                    return (null, null, head, bodyStart);
+                return (parts[0], parts[1], head, bodyStart);
             }
         } while (ms.Length <= 65536);
-        return (null, null, string.Empty);
+        return (null, null, string.Empty, []);
     }
 
     private static byte[] RebuildOriginRequest(string method, string absoluteTarget, string headBlock)
@@ -214,8 +216,12 @@ public sealed class SocksHttpBridge
             var line = lines[i];
             if (line.Length == 0) continue;
             if (line.StartsWith("Proxy-Connection", StringComparison.OrdinalIgnoreCase)) continue;
+            if (line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase)) continue;
             sb.Append(line).Append("\r\n");
         }
+        // Only this request is rewritten; the origin closes after it, so the client sends its next
+        // request on a new connection, which may be for another origin.
+        sb.Append("Connection: close\r\n");
         sb.Append("\r\n");
         return Encoding.ASCII.GetBytes(sb.ToString());
     }

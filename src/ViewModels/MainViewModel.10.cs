@@ -162,13 +162,16 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Any kind other than "series" (ignoring case), including "episode", is built as a Movie, and
-    /// the category is always empty.
+    /// "series" and "episode" (ignoring case) keep their kind, any other kind is built as a Movie,
+    /// and the category is always empty. An episode takes its season and number from its key,
+    /// e.g. "episode:12:1:3", so its progress key stays the saved one.
     /// </summary>
     private static VodItemViewModel CreateVodItemFromListItem(CustomVodListItem item)
     {
-        var kind = string.Equals(item.Kind, "series", StringComparison.OrdinalIgnoreCase) ? VodItemKind.Series : VodItemKind.Movie;
-        var subtitle = kind == VodItemKind.Series ? "Serial" : "Film";
+        var kind = string.Equals(item.Kind, "series", StringComparison.OrdinalIgnoreCase) ? VodItemKind.Series
+            : string.Equals(item.Kind, "episode", StringComparison.OrdinalIgnoreCase) ? VodItemKind.Episode : VodItemKind.Movie;
+        var subtitle = kind == VodItemKind.Series ? "Serial" : kind == VodItemKind.Episode ? "Odcinek" : "Film";
+        var keyParts = item.ItemKey.Split(':');
         return new VodItemViewModel(
             kind,
             string.IsNullOrWhiteSpace(item.Title) ? item.ItemKey : item.Title,
@@ -176,8 +179,8 @@ public sealed partial class MainViewModel : ObservableObject
             subtitle,
             item.StreamId,
             item.SeriesId,
-            0,
-            0,
+            kind == VodItemKind.Episode && keyParts.Length > 2 && int.TryParse(keyParts[2], out var season) ? season : 0,
+            kind == VodItemKind.Episode && keyParts.Length > 3 && int.TryParse(keyParts[3], out var episodeNum) ? episodeNum : 0,
             null,
             "");
     }

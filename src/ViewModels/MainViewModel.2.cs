@@ -408,12 +408,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// An offset within 1 second of live is still shown as "LIVE". For example, -125 is shown as
-    /// "-02:05". The mm:ss format shows only the minutes part of a TimeSpan, so any whole hours are
-    /// left out of the text.
+    /// "-02:05", and an hour or more back also shows the hours, e.g. "-1:02:05".
     /// </summary>
     public string TimeshiftPositionText => IsVodMode ? string.Empty : TimeshiftOffsetSeconds >= -1
         ? "LIVE"
-        : $"-{TimeSpan.FromSeconds(Math.Abs(TimeshiftOffsetSeconds)):mm\\:ss}";
+        : "-" + TimeSpan.FromSeconds(Math.Abs(TimeshiftOffsetSeconds)).ToString(TimeshiftOffsetSeconds <= -3600 ? @"h\:mm\:ss" : @"mm\:ss");
 
     public string SelectedHlsBitrate
     {

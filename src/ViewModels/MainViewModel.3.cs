@@ -142,7 +142,17 @@ public sealed partial class MainViewModel : ObservableObject
             var expiresAt = DateTimeOffset.Now.AddMinutes(5);
             while (DateTimeOffset.Now < expiresAt)
             {
-                portalConfig = await _portalService.PollPairingConfigAsync(config.PortalBaseUrl, created.Code);
+                try
+                {
+                    portalConfig = await _portalService.PollPairingConfigAsync(config.PortalBaseUrl, created.Code);
+                }
+                catch
+                {
+                    // A failed poll ends pairing, so its window closes too.
+                    Application.Current.Dispatcher.Invoke(() => pairingWindow?.Close());
+                    throw;
+                }
+
                 if (portalConfig is not null)
                 {
                     break;
@@ -233,7 +243,11 @@ public sealed partial class MainViewModel : ObservableObject
             _currentConfig = config;
             ApplyConfigToProperties(_currentConfig);
             await _configService.SaveAsync(_currentConfig);
-            PortalStatus = "Listy z portalu zsynchronizowane.";
+            // Without a token the core asked to pair first, and that message stays.
+            if (!string.IsNullOrWhiteSpace(config.PortalAppToken))
+            {
+                PortalStatus = "Listy z portalu zsynchronizowane.";
+            }
         });
     }
 

@@ -114,6 +114,8 @@ public sealed partial class MainViewModel : ObservableObject
         var channel = SelectedChannel;
         if (channel == null)
         {
+            // A load still running from before no longer clears the busy flag, so this one does.
+            IsEpgBusy = false;
             EpgStatus = "Wybierz kanał, aby zobaczyć program.";
             return;
         }
@@ -148,7 +150,7 @@ public sealed partial class MainViewModel : ObservableObject
             EpgStatus = EpgPrograms.Count == 0 ? "Brak EPG dla tego programu." : $"Program: {EpgPrograms.Count} pozycji.";
             UpdateCurrentProgramOverlay();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch (Exception ex)
@@ -220,7 +222,7 @@ public sealed partial class MainViewModel : ObservableObject
             EpgStatus = EpgPrograms.Count == 0 ? "Brak EPG dla tego programu." : $"Program: {EpgPrograms.Count} pozycji.";
             UpdateCurrentProgramOverlay();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch (Exception ex)
@@ -496,7 +498,17 @@ public sealed partial class MainViewModel : ObservableObject
 
                 var streamUrl = _xtreamApiService.BuildStreamUrl(_currentConfig, SelectedChannel.Stream.StreamId);
                 StatusMessage = "Przeskakuję do bieżącego live...";
-                await _player.PlayAsync(streamUrl, _videoHostHandle, _currentConfig);
+                // Serialised with the other play requests, as in PlayChannelAsync.
+                await _playbackLock.WaitAsync();
+                try
+                {
+                    await _player.PlayAsync(streamUrl, _videoHostHandle, _currentConfig);
+                }
+                finally
+                {
+                    _playbackLock.Release();
+                }
+
                 await ApplyResolutionAsync(SelectedResolution);
                 IsRecording = false;
                 _recordingFilePath = null;
@@ -526,7 +538,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task SeekRelativeAsync(double seconds)
+    private async Task<bool> SeekRelativeAsync(double seconds)
     {
         try
         {
@@ -539,11 +551,13 @@ public sealed partial class MainViewModel : ObservableObject
             StatusMessage = seconds < 0
                 ? $"Cofnięto o {Math.Abs(seconds):N0}s."
                 : $"Przewinięto o {seconds:N0}s.";
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError("Cannot seek in timeshift buffer.", ex);
             ShowError("Nie udało się przewinąć timeshift.", ex);
+            return false;
         }
     }
 
@@ -559,9 +573,8 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // The offset is recorded only after the relative seek is issued. SeekRelativeAsync catches
-        // its own errors, though, so the offset is set even when the seek fails.
-        await SeekRelativeAsync(delta);
-        SetTimeshiftOffset(targetOffsetSeconds);
+        // its own errors, so a failed seek puts the offset back where it was.
+        SetTimeshiftOffset(await SeekRelativeAsync(delta) ? targetOffsetSeconds : offsetBeforeSeek);
     }
 
     private async Task SeekToProgramProgressAsync(double targetProgress, double previousProgress)

@@ -532,9 +532,9 @@ public sealed partial class MainViewModel : ObservableObject
             StatusMessage = "Ładuję katalog VOD...";
             await LoadVodCatalogCoreAsync(generation, cancellationToken);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // Replaced by a newer catalog load.
+            // Replaced by a newer catalog load. A client timeout is not, and is reported below.
         }
         catch (Exception ex)
         {
@@ -833,9 +833,9 @@ public sealed partial class MainViewModel : ObservableObject
                 ? $"Załadowano {_filteredVodItems.Count} filmów."
                 : $"Załadowano {_filteredVodItems.Count} seriali.";
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (loadToken.IsCancellationRequested)
         {
-            // Replaced by another category load.
+            // Replaced by another category load. A client timeout is not, and is reported below.
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

@@ -245,15 +245,16 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (IsVodMode)
         {
-            // Play while a VOD is paused resumes it instead of restarting; play on the title
-            // already playing does nothing.
-            if (_player.IsPaused && _nowPlayingVodItem != null)
+            // Play on the paused title (or with nothing chosen) resumes it instead of restarting;
+            // play on the title already playing does nothing.
+            var vodItem = parameter as VodItemViewModel ?? SelectedVodItem;
+            if (_player.IsPaused && _nowPlayingVodItem != null &&
+                (vodItem == null || string.Equals(vodItem.ProgressKey, _nowPlayingVodItem.ProgressKey, StringComparison.OrdinalIgnoreCase)))
             {
                 await PauseResumeAsync();
                 return;
             }
 
-            var vodItem = parameter as VodItemViewModel ?? SelectedVodItem;
             if (vodItem != null && _nowPlayingVodItem != null &&
                 string.Equals(vodItem.ProgressKey, _nowPlayingVodItem.ProgressKey, StringComparison.OrdinalIgnoreCase) &&
                 _player.IsPlaying)

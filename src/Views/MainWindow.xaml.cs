@@ -546,13 +546,16 @@ public partial class MainWindow : Window
             ResizeMode = ResizeMode.NoResize;
 
             var hwnd = new WindowInteropHelper(this).Handle;
-            // Uses the monitor the window is currently on. Bounds are in pixels while WPF sizes
-            // are in device-independent units, so the two match only at 100% scaling.
+            // Uses the monitor the window is currently on. Bounds are in pixels, so they are turned
+            // into WPF's device-independent units with the window's scaling.
             var screen = FormsScreen.FromHandle(hwnd);
-            Left = screen.Bounds.Left;
-            Top = screen.Bounds.Top;
-            Width = screen.Bounds.Width;
-            Height = screen.Bounds.Height;
+            var fromDevice = PresentationSource.FromVisual(this)!.CompositionTarget.TransformFromDevice;
+            var topLeft = fromDevice.Transform(new Point(screen.Bounds.Left, screen.Bounds.Top));
+            var size = fromDevice.Transform(new Vector(screen.Bounds.Width, screen.Bounds.Height));
+            Left = topLeft.X;
+            Top = topLeft.Y;
+            Width = size.X;
+            Height = size.Y;
             Activate();
             return;
         }
@@ -563,9 +566,9 @@ public partial class MainWindow : Window
         MainSplitter.Visibility = Visibility.Visible;
         PlayerEpgSplitter.Visibility = Visibility.Visible;
         PlayerControls.Visibility = Visibility.Visible;
-        // The guide panel and splitter are made visible whatever the mode; the VOD layout is not
-        // reapplied here.
         EpgPanel.Visibility = Visibility.Visible;
+        // The current mode then hides the guide panel and splitter again in VOD mode.
+        UpdatePlayerLayoutForMode();
         ChannelColumn.Width = _normalChannelWidth;
         SplitterColumn.Width = _normalSplitterWidth;
         PlayerArea.SetValue(Grid.ColumnProperty, 2);

@@ -38,8 +38,13 @@ public partial class PortalAlertWindow : Window
             return;
         }
 
-        Left = _ownerWindow.Left;
-        Top = _ownerWindow.Top;
+        // While the owner is maximized, its Left and Top hold the restore position, so the corner
+        // of its content on screen is taken instead (in pixels, turned into WPF units).
+        var corner = _ownerWindow.WindowState == WindowState.Maximized
+            ? PresentationSource.FromVisual(_ownerWindow)!.CompositionTarget.TransformFromDevice.Transform(_ownerWindow.PointToScreen(new Point(0, 0)))
+            : new Point(_ownerWindow.Left, _ownerWindow.Top);
+        Left = corner.X;
+        Top = corner.Y;
         // The overlay never shrinks below 640x480, even if the owner is smaller.
         Width = Math.Max(640, _ownerWindow.ActualWidth);
         Height = Math.Max(480, _ownerWindow.ActualHeight);

@@ -49,7 +49,8 @@ public class PortalTests
     [Fact]
     public async Task ProfilesListAndRequestedProfileConfig()
     {
-        var (_, portal, config) = await PairAsync();
+        var handler = new PlayingHandler();
+        var (_, portal, config) = await PairAsync(handler);
 
         var profiles = await portal.GetProfilesAsync(config, string.Empty);
         Assert.Contains(profiles, profile => profile.IsDefault && profile.Id == config.PortalProfileId);
@@ -61,6 +62,11 @@ public class PortalTests
         Assert.Equal(other.Id, profileConfig!.PortalProfileId);
         Assert.Equal(other.Name, profileConfig.ProfileName);
         Assert.Equal(other.StreamFormat, profileConfig.StreamFormat.ToString());
+
+        // A refusal with a blank message and a null error gives the app's own text.
+        handler.Json = "{\"ok\":false,\"message\":\"\",\"error\":null}";
+        var ex = await Assert.ThrowsAsync<PortalApiException>(() => portal.GetPortalConfigAsync(config, string.Empty));
+        Assert.Equal("Synchronizacja konfiguracji portalu: Portal nie zwrocil konfiguracji.", ex.Message);
     }
 
     [Fact]
@@ -228,11 +234,15 @@ public class PortalTests
         return client;
     }
 
-    /// <summary>Counts requests and answers the next HtmlPages of them with a proxy's HTML error page.</summary>
+    /// <summary>
+    /// Counts requests and answers the next HtmlPages of them with a proxy's HTML error page, or the
+    /// next one with Json when it is set.
+    /// </summary>
     private sealed class PlayingHandler() : DelegatingHandler(new HttpClientHandler())
     {
         public int Calls;
         public int HtmlPages;
+        public string? Json;
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
@@ -244,6 +254,13 @@ public class PortalTests
                 {
                     Content = new StringContent("<html><body><h1>502 Bad Gateway</h1></body></html>", Encoding.UTF8, "text/html")
                 });
+            }
+
+            if (Json is not null)
+            {
+                var json = Json;
+                Json = null;
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
             }
 
             return base.SendAsync(request, cancellationToken);

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text.Json.Nodes;
+using IptvStub;
 using IptvWpf.Models;
 using IptvWpf.Services;
 using IptvWpf.Tests.Support;
@@ -43,6 +45,14 @@ public class ProxyTests
         Assert.NotEqual($"http://127.0.0.1:{socks.Port}", network.MpvHttpProxyUrl);
         Assert.Equal(HttpStatusCode.OK, await GetAsync(client, server.BaseUrl));
         Assert.Equal(HttpStatusCode.OK, await GetAsync(player, server.BaseUrl));
+
+        // On the player's kept-alive connection, a request with a body for another server reaches
+        // that server whole.
+        await using var other = await StubServer.StartAsync();
+        using var created = await player.PostAsync($"{other.BaseUrl}/api/pairing/windows/sessions", new StringContent("{\"machineId\":\"bridge\"}"));
+        var code = JsonNode.Parse(await created.Content.ReadAsStringAsync())!["code"]!.ToString();
+        using var direct = new HttpClient();
+        Assert.Equal(HttpStatusCode.OK, (await direct.GetAsync($"{other.BaseUrl}/api/pairing/sessions/{code}/config")).StatusCode);
 
         socks.Stop();
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => GetAsync(client, server.BaseUrl));
