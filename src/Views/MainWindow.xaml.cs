@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using IptvWpf.Models;
 using IptvWpf.ViewModels;
-using FormsControl = System.Windows.Forms.Control;
 using FormsKeyEventArgs = System.Windows.Forms.KeyEventArgs;
 using FormsKeys = System.Windows.Forms.Keys;
 using FormsMouseEventArgs = System.Windows.Forms.MouseEventArgs;
@@ -72,7 +71,7 @@ public partial class MainWindow : Window
         ProxyPasswordInput.Password = _viewModel.ProxyPassword;
     }
 
-    private async void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private async void Window_Closing(object? sender, CancelEventArgs e)
     {
         await _viewModel.StopCommand.ExecuteAsync(null);
     }
@@ -91,12 +90,12 @@ public partial class MainWindow : Window
         await _viewModel.PlaySelectedChannelCommand.ExecuteAsync(channel);
     }
 
-    private void TvSeekBar_DragStarted(object? sender, System.EventArgs e)
+    private void TvSeekBar_DragStarted(object? sender, EventArgs e)
     {
         _viewModel.BeginTvSeekDrag();
     }
 
-    private async void TvSeekBar_DragCompleted(object? sender, System.EventArgs e)
+    private async void TvSeekBar_DragCompleted(object? sender, EventArgs e)
     {
         // Guards against a second DragCompleted arriving while the previous commit is still
         // awaited, which would otherwise issue two overlapping seeks.
@@ -119,12 +118,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private void VodSeekBar_DragStarted(object? sender, System.EventArgs e)
+    private void VodSeekBar_DragStarted(object? sender, EventArgs e)
     {
         _viewModel.BeginVodSeekDrag();
     }
 
-    private async void VodSeekBar_DragCompleted(object? sender, System.EventArgs e)
+    private async void VodSeekBar_DragCompleted(object? sender, EventArgs e)
     {
         if (_vodSeekCommitPending)
         {
@@ -216,7 +215,7 @@ public partial class MainWindow : Window
                 return typed;
             }
 
-            source = System.Windows.Media.VisualTreeHelper.GetParent(source);
+            source = VisualTreeHelper.GetParent(source);
         }
 
         return null;
@@ -298,7 +297,7 @@ public partial class MainWindow : Window
         ShowOverlayFromMouseActivity();
     }
 
-    private void VideoPanel_MouseEnter(object? sender, System.EventArgs e)
+    private void VideoPanel_MouseEnter(object? sender, EventArgs e)
     {
         _viewModel.ShowProgramOverlayTemporarily();
     }
@@ -308,7 +307,7 @@ public partial class MainWindow : Window
         ShowOverlayFromMouseActivity();
     }
 
-    private void VideoPanel_MouseLeave(object? sender, System.EventArgs e)
+    private void VideoPanel_MouseLeave(object? sender, EventArgs e)
     {
         _viewModel.HideProgramOverlayAfterDelay();
     }
@@ -497,7 +496,7 @@ public partial class MainWindow : Window
     /// Handles the user closing the alert directly. The field is cleared so the next alert creates
     /// a new window, and the video is shown again.
     /// </summary>
-    private void PortalAlertWindow_Closed(object? sender, System.EventArgs e)
+    private void PortalAlertWindow_Closed(object? sender, EventArgs e)
     {
         _portalAlertWindow = null;
         VideoHost.Visibility = Visibility.Visible;

@@ -23,7 +23,7 @@ public sealed class SeekBar : FrameworkElement
     /// Makes the whole rectangle clickable, including areas OnRender leaves unpainted.
     /// </summary>
     protected override HitTestResult HitTestCore(PointHitTestParameters hitTestParameters)
-        => new System.Windows.Media.PointHitTestResult(this, hitTestParameters.HitPoint);
+        => new PointHitTestResult(this, hitTestParameters.HitPoint);
 
     public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(
         nameof(Minimum),
