@@ -614,9 +614,8 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task SeekToTimeshiftStartAsync()
     {
         UpdateTimeshiftWindow();
-        // Steps back by one VodCompletedThresholdSeconds from the current offset, but never past
-        // the oldest buffered point.
-        var targetOffset = Math.Max(TimeshiftMinimumSeconds, TimeshiftOffsetSeconds - VodCompletedThresholdSeconds);
+        // Steps back by 60 s from the current offset, but never past the oldest buffered point.
+        var targetOffset = Math.Max(TimeshiftMinimumSeconds, TimeshiftOffsetSeconds - 60);
         await SeekToTimeshiftOffsetAsync(targetOffset);
     }
 
@@ -685,10 +684,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     private double GetLiveSeekBackLimitSeconds()
     {
-        // Minutes are clamped to 5..180 and multiplied by VodCompletedThresholdSeconds, so that
-        // constant acts as the seconds-per-minute factor here. With timeshift off the window is a
-        // fixed 180 s.
-        return TimeshiftEnabled ? Math.Clamp(TimeshiftMinutes, 5, 180) * VodCompletedThresholdSeconds : 180;
+        // Minutes are clamped to 5..180 and turned into seconds. With timeshift off the window is
+        // a fixed 180 s.
+        return TimeshiftEnabled ? Math.Clamp(TimeshiftMinutes, 5, 180) * 60 : 180;
     }
 
     private void UpdateTimeshiftWindow()
