@@ -36,7 +36,7 @@ public sealed class MpvPlayerController : IMpvPlayer, IAsyncDisposable
     /// This checks the mpv process only, not whether IPC is connected. Commands can still be
     /// dropped silently while this is true.
     /// </summary>
-    public bool IsPlaying => (_process is not null) && !_process.HasExited;
+    public bool IsPlaying => _process is not null && !_process.HasExited;
     public bool IsPaused { get; private set; }
     public string? HttpProxyUrl { get; set; }
 
@@ -643,8 +643,7 @@ public sealed class MpvPlayerController : IMpvPlayer, IAsyncDisposable
 
     private Task SendCommandAsync(object?[] command, CancellationToken cancellationToken)
     {
-        var message = new { command };
-        return WriteIpcAsync(message, cancellationToken);
+        return WriteIpcAsync(new { command }, cancellationToken);
     }
 
     /// <summary>
