@@ -93,13 +93,11 @@ public sealed class EpgService
 
             // Keeps programmes with no stop time or that have not finished yet, sorted by start,
             // capped at 60. Programmes with a null start sort first.
-            var filtered = programs
+            return programs
                 .Where(program => !program.Stop.HasValue || program.Stop.Value >= DateTimeOffset.Now)
                 .OrderBy(program => program.Start)
                 .Take(60)
                 .ToList();
-
-            return filtered;
         }
         catch (Exception ex)
         {
@@ -334,8 +332,8 @@ public sealed class EpgService
             // The lock is held across the whole download, so other readers wait for it rather than
             // starting a second fetch.
             await using var responseStream = await _httpClient.GetStreamAsync(uri, cancellationToken).ConfigureAwait(false);
-            await using var safeStream = await CreateSeekableEpgStreamAsync(responseStream, uri, cancellationToken).ConfigureAwait(false);
-            var bytes = safeStream.ToArray();
+            await using var seekableStream = await CreateSeekableEpgStreamAsync(responseStream, uri, cancellationToken).ConfigureAwait(false);
+            var bytes = seekableStream.ToArray();
             _cachedUri = uri;
             _cachedEpgBytes = bytes;
             _cachedAt = DateTimeOffset.Now;

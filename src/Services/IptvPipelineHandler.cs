@@ -185,10 +185,10 @@ public sealed class IptvPipelineHandler : DelegatingHandler
         await _gate.WaitAsync(token);
         try
         {
-            var wait = DateTimeOffset.UtcNow - _lastRequestUtc;
-            if (wait < _minDelay)
+            var elapsed = DateTimeOffset.UtcNow - _lastRequestUtc;
+            if (elapsed < _minDelay)
             {
-                await Task.Delay(_minDelay - wait, token);
+                await Task.Delay(_minDelay - elapsed, token);
             }
 
             _lastRequestUtc = DateTimeOffset.UtcNow;

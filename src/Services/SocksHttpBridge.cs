@@ -135,12 +135,12 @@ public sealed class SocksHttpBridge
                 var settings = _settings;
                 if (settings == null) return;
 
-                using var upstream = new TcpClient { NoDelay = true };
-                await upstream.ConnectAsync(settings.Host, settings.Port, token);
-                var upStream = upstream.GetStream();
+                using var upstreamClient = new TcpClient { NoDelay = true };
+                await upstreamClient.ConnectAsync(settings.Host, settings.Port, token);
+                var upstream = upstreamClient.GetStream();
 
                 // On a rejected handshake the client gets no response; the connection just closes.
-                if (!await Socks5HandshakeAsync(upStream, settings, targetHost, targetPort, token))
+                if (!await Socks5HandshakeAsync(upstream, settings, targetHost, targetPort, token))
                     return;
 
                 // CONNECT callers expect a 200 before tunnelling; plain HTTP requests are instead
@@ -153,11 +153,11 @@ public sealed class SocksHttpBridge
                 else
                 {
                     var rewritten = RebuildOriginRequest(method, target, headBlock);
-                    await upStream.WriteAsync(rewritten, token);
-                    await upStream.WriteAsync(bodyStart, token);
+                    await upstream.WriteAsync(rewritten, token);
+                    await upstream.WriteAsync(bodyStart, token);
                 }
 
-                await PumpAsync(stream, upStream, token);
+                await PumpAsync(stream, upstream, token);
             }
             catch
             {
