@@ -611,14 +611,14 @@ public sealed class PortalService
     {
         // An unusable or blank base URL falls back to the default portal address. The path is
         // normalized before it is appended.
-        var baseLower = UrlHelper.NormalizeAbsoluteUrl(baseUrl, "https://tv-portal.example");
-        if (string.IsNullOrWhiteSpace(baseLower))
+        var normalizedBaseUrl = UrlHelper.NormalizeAbsoluteUrl(baseUrl, "https://tv-portal.example");
+        if (string.IsNullOrWhiteSpace(normalizedBaseUrl))
         {
-            baseLower = "https://tv-portal.example";
+            normalizedBaseUrl = "https://tv-portal.example";
         }
 
         var normalizedPath = UrlHelper.NormalizePortalPath(path);
-        return new Uri($"{baseLower}{normalizedPath}");
+        return new Uri($"{normalizedBaseUrl}{normalizedPath}");
     }
 
     private static JsonSerializerOptions CreateJsonOptions()
