@@ -725,7 +725,7 @@ public sealed partial class MainViewModel : ObservableObject
         set => SetProperty(ref _statusMessage, value);
     }
 
-    public string AppVersion => "v0.4.94";
+    public string AppVersion => "v" + AppVersionValue;
 
     public string AccountExpirationStatus => "Dostęp ważny do: " + AccountExpiration;
 
