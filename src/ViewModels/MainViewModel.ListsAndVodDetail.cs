@@ -290,13 +290,13 @@ public sealed partial class MainViewModel : ObservableObject
         // A separator entry is a name framed by at least three of '#', '=', '-', '*' or whitespace
         // on each side, for example "### SPORT ###". The lazy group keeps the framing characters
         // out of the captured name.
-        var match = System.Text.RegularExpressions.Regex.Match(name.Trim(), @"^[#=\-\*\s]{3,}(?<name>.*?)[#=\-\*\s]{3,}$");
+        var match = Regex.Match(name.Trim(), @"^[#=\-\*\s]{3,}(?<name>.*?)[#=\-\*\s]{3,}$");
         if (!match.Success)
         {
             return false;
         }
 
-        groupName = System.Text.RegularExpressions.Regex.Replace(match.Groups["name"].Value, @"\s+", " ")
+        groupName = Regex.Replace(match.Groups["name"].Value, @"\s+", " ")
             .Trim(' ', '-', '|', ':');
         // Names shorter than two characters after trimming are not treated as separator groups.
         return groupName.Length >= 2;

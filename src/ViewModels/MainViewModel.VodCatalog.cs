@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    public Models.XtreamCategory? SelectedVodCategory
+    public XtreamCategory? SelectedVodCategory
     {
         get => _selectedVodCategory;
         set
@@ -615,7 +615,7 @@ public sealed partial class MainViewModel : ObservableObject
         VodCategories.Clear();
         // The first entry has an empty id. LoadVodCategoryItemsAsync treats an empty id as "load
         // every category".
-        VodCategories.Add(new Models.XtreamCategory { CategoryId = string.Empty, CategoryName = "Wszystkie kategorie" });
+        VodCategories.Add(new XtreamCategory { CategoryId = string.Empty, CategoryName = "Wszystkie kategorie" });
 
         var filtered = _allVodCategoriesRaw
             .Where(category => VodCategoryMatchesSelectedRegion(category.CategoryName))
@@ -748,10 +748,10 @@ public sealed partial class MainViewModel : ObservableObject
             // The full catalog cache is used only when it was built for the same kind and is
             // non-empty. A single category is then filtered locally by exact id instead of
             // refetched.
-            var usedFullCatalogCache = string.Equals(_fullVodCatalogKind, kind, StringComparison.Ordinal)
-                                       && _fullVodCatalog.Count > 0;
+            var useFullCatalogCache = string.Equals(_fullVodCatalogKind, kind, StringComparison.Ordinal)
+                                      && _fullVodCatalog.Count > 0;
 
-            if (usedFullCatalogCache)
+            if (useFullCatalogCache)
             {
                 var cached = _fullVodCatalog;
                 var filterCategory = categoryId;
