@@ -64,7 +64,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var region in RegionFilters.Where(region => GetCountryPrefix(region) is not null))
         {
             _categoryIdsByRegionKey[region.Key] = _categoryNamesById
-                .Where(entry => MatchesVodRegion(entry.Value, region))
+                .Where(entry => MatchesRegion(entry.Value, region))
                 .Select(entry => entry.Key)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
         }
@@ -188,7 +188,7 @@ public sealed partial class MainViewModel : ObservableObject
                 || string.Equals(channel.CategoryId, categoryId, StringComparison.OrdinalIgnoreCase))
             .Where(channel => regionCategoryIds is null
                 || regionCategoryIds.Contains(channel.CategoryId)
-                || MatchesVodRegion(channel.Name, region))
+                || MatchesRegion(channel.Name, region))
             .Where(channel => allGroups || string.Equals(channel.GroupName, channelGroup, StringComparison.OrdinalIgnoreCase))
             .Where(channel => listIds is null || listIds.Contains(channel.StreamIdText))
             .ToList();

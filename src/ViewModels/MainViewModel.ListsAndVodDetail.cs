@@ -11,7 +11,7 @@ namespace IptvWpf.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    private bool MatchesVodRegion(string? label, RegionFilter? region)
+    private bool MatchesRegion(string? label, RegionFilter? region)
     {
         // A null region or the "all" key means no country filtering, so every label passes,
         // including empty ones.
@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject
         string? code = GetCountryPrefix(region);
         if (!string.IsNullOrWhiteSpace(code))
         {
-            if (MatchesCountryLabel(label, code!))
+            if (MatchesCountryLabel(label, code))
             {
                 return true;
             }
@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Stem keywords are compared against the normalized lowercase form, so stems must be
             // stored lowercase to match.
             string normalized = NormalizeFilterText(label);
-            if (CountryStemKeywords.TryGetValue(code!, out string[]? stems))
+            if (CountryStemKeywords.TryGetValue(code, out string[]? stems))
             {
                 foreach (string stem in stems)
                 {

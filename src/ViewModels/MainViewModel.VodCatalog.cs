@@ -661,7 +661,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private bool VodCategoryMatchesSelectedRegion(string? categoryName)
     {
-        return MatchesVodRegion(categoryName, SelectedVodRegion);
+        return MatchesRegion(categoryName, SelectedVodRegion);
     }
 
     private bool VodItemMatchesSelectedRegion(VodItemViewModel item)
@@ -674,8 +674,8 @@ public sealed partial class MainViewModel : ObservableObject
         var categoryName = GetVodCategoryName(item.CategoryId);
         // An item passes if either its category name or its own name matches the region, so items
         // in generic categories can still be found by title.
-        return MatchesVodRegion(categoryName, SelectedVodRegion)
-               || MatchesVodRegion(item.Name, SelectedVodRegion);
+        return MatchesRegion(categoryName, SelectedVodRegion)
+               || MatchesRegion(item.Name, SelectedVodRegion);
     }
 
     private bool HasFullVodCatalogLoaded()

@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // The default VOD category is the first one matching the VOD region, otherwise the first
         // category. A null result happens only when the list is empty.
-        return categories.FirstOrDefault(category => MatchesVodRegion(category.CategoryName, SelectedVodRegion))
+        return categories.FirstOrDefault(category => MatchesRegion(category.CategoryName, SelectedVodRegion))
             ?? categories.FirstOrDefault();
     }
 
