@@ -35,17 +35,17 @@ public partial class App : Application
         var httpClient = networkService.CreateAppClient("CrazyIPTV-Windows/0.4.42", TimeSpan.FromSeconds(60));
         // Portal requests use their own client with a 30-second timeout and JSON Accept header,
         // separate from the 60-second client shared by the API, guide and playlists.
-        var remoteHttpClient = new HttpClient
+        var portalHttpClient = new HttpClient
         {
             Timeout = TimeSpan.FromSeconds(30)
         };
-        remoteHttpClient.DefaultRequestHeaders.UserAgent.ParseAdd("CrazyIPTV-Windows/0.4.64");
-        remoteHttpClient.DefaultRequestHeaders.Accept.ParseAdd("application/json");
+        portalHttpClient.DefaultRequestHeaders.UserAgent.ParseAdd("CrazyIPTV-Windows/0.4.64");
+        portalHttpClient.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         var configService = new ConfigService(_logger);
         var xtreamApiService = new XtreamApiService(httpClient, _logger);
         var epgService = new EpgService(httpClient, xtreamApiService, _logger);
         var playlistService = new M3uPlaylistService(httpClient, xtreamApiService, _logger);
-        var portalService = new PortalService(remoteHttpClient, _logger);
+        var portalService = new PortalService(portalHttpClient, _logger);
         var machineIdService = new MachineIdService();
         var tmdbHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         tmdbHttpClient.DefaultRequestHeaders.UserAgent.ParseAdd("CrazyIPTV-Windows/0.4.64");

@@ -19,7 +19,7 @@ public sealed class ChannelItemViewModel : ObservableObject
     /// <summary>
     /// Falls back to the stream id when the name is blank.
     /// </summary>
-    public string Name => !string.IsNullOrWhiteSpace(Stream.Name) ? Stream.Name! : $"Kanał {Stream.StreamId}";
+    public string Name => !string.IsNullOrWhiteSpace(Stream.Name) ? Stream.Name : $"Kanał {Stream.StreamId}";
     public string CategoryId => Stream.CategoryId ?? string.Empty;
     public string StreamIdText => Stream.StreamId.ToString();
     public string LogoUrl => Stream.StreamIcon?.Trim() ?? string.Empty;

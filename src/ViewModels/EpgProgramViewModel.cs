@@ -15,7 +15,7 @@ public sealed class EpgProgramViewModel
     /// Missing start or stop shows as "--:--".
     /// </summary>
     public string TimeRange => $"{Program.Start?.ToString("HH:mm") ?? "--:--"} - {Program.Stop?.ToString("HH:mm") ?? "--:--"}";
-    public string Title => string.IsNullOrWhiteSpace(Program.Title) ? "Brak tytułu" : Program.Title!;
+    public string Title => string.IsNullOrWhiteSpace(Program.Title) ? "Brak tytułu" : Program.Title;
     public string? Description => Program.Description;
     /// <summary>
     /// Inclusive at both ends; with a missing start or stop the lifted comparison is false, so it
