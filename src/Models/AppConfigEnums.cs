@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using IptvWpf.Player;
 
 namespace IptvWpf.Models;
 

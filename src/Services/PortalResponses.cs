@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json.Serialization;
-using System.Web;
 using IptvWpf.Models;
 
 namespace IptvWpf.Services;

@@ -2,18 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Interop;
 using IptvWpf.Models;
-using IptvWpf.Services;
-using Microsoft.Win32;
-using WinFormsSaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using WinForms = System.Windows.Forms;
 
 namespace IptvWpf.ViewModels;

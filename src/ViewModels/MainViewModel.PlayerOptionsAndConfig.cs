@@ -4,11 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Input;
-using System.Windows.Threading;
 using IptvWpf.Models;
-using IptvWpf.Services;
-using IptvWpf.Player;
 
 namespace IptvWpf.ViewModels;
 

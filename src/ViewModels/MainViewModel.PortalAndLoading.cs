@@ -1,4 +1,3 @@
-using System.Windows.Threading;
 using IptvWpf.Helpers;
 using IptvWpf.Models;
 using IptvWpf.Services;

@@ -1,9 +1,5 @@
-using System.Net.NetworkInformation;
 using System.Windows;
-using System.Windows.Input;
-using System.Windows.Threading;
 using IptvWpf.Models;
-using IptvWpf.Services;
 
 namespace IptvWpf.ViewModels;
 

@@ -1,12 +1,7 @@
 using System;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Timers;
 using System.Threading.Tasks;
-using System.Windows;
 using IptvWpf.Models;
-using IptvWpf.Services;
 
 namespace IptvWpf.ViewModels;
 

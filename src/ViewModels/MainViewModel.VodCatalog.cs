@@ -1,8 +1,5 @@
-using System.Windows;
 using System.Net.Http;
 using IptvWpf.Models;
-using IptvWpf.Player;
-using IptvWpf.Services;
 
 namespace IptvWpf.ViewModels;
 

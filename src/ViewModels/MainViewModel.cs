@@ -1,7 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Windows.Controls;
-using System.Windows.Forms;
-using System.Windows.Threading;
 using IptvWpf.Models;
 using IptvWpf.Player;
 using IptvWpf.Services;

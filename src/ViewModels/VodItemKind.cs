@@ -1,10 +1,4 @@
 using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
-using IptvWpf.Models;
-using IptvWpf.Models.Converters;
-using IptvWpf.Player;
-using IptvWpf.Services;
 
 namespace IptvWpf.ViewModels;
 

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Windows.Interop;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using IptvWpf.Models;
 using IptvWpf.ViewModels;
 using FormsKeyEventArgs = System.Windows.Forms.KeyEventArgs;
 using FormsKeys = System.Windows.Forms.Keys;
